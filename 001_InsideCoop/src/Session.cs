@@ -11,6 +11,7 @@ using System;
 using System.Text;
 using Steamworks;
 using UnityEngine;
+using InsideCoop.Coop;
 using InsideCoop.Net;
 using InsideCoop.Util;
 
@@ -142,8 +143,8 @@ namespace InsideCoop
         /// </summary>
         static void AliveLoop()
         {
-            // One byte: MsgId.Alive.
-            byte[] one = new byte[] { MsgId.Alive };
+            // One byte: Proto.MsgAlive.
+            byte[] one = new byte[] { Proto.MsgAlive };
             int at = 0;
             while (aliveRun)
             {
@@ -212,10 +213,10 @@ namespace InsideCoop
             // A Steam join request goes to JoinSteam, which refuses while a session is running.
             SteamLobby.OnJoinRequested += id => JoinSteam(id);
 
-            On(MsgId.Hello, OnHello);
+            On(Proto.MsgHello, OnHello);
             // Only an unconnected client acts on Welcome, so repeated Welcomes from resent Hellos
             // are ignored.
-            On(MsgId.Welcome, (rd, rel) =>
+            On(Proto.MsgWelcome, (rd, rel) =>
             {
                 if (IsClient && !Connected)
                 {
@@ -224,16 +225,16 @@ namespace InsideCoop
                 }
             });
             // Receive lets Reject through even before a connection is made.
-            On(MsgId.Reject, (rd, rel) =>
+            On(Proto.MsgReject, (rd, rel) =>
             {
                 LastError = "Host refused: " + rd.Str();
                 Stop("rejected");
             });
-            On(MsgId.Disconnect, (rd, rel) => PartnerGone("left"));
-            On(MsgId.Ping, (rd, rel) =>
+            On(Proto.MsgBye, (rd, rel) => PartnerGone("left"));
+            On(Proto.MsgPing, (rd, rel) =>
             {
                 // Echo: the time the other player sent it, untouched.
-                var p = Begin(MsgId.Pong);
+                var p = Begin(Proto.MsgPong);
                 p.F32(rd.F32());
                 Send(p, false);
             });
@@ -241,7 +242,7 @@ namespace InsideCoop
             // ahead or the partner stands still. Rtt then moves 30% toward the sample, starting
             // from 0.1 s: a first sample of 0.05 gives 0.1 + 0.3 × (0.05 − 0.1) = 0.085, and a
             // next sample of 0.2 gives about 0.12.
-            On(MsgId.Pong, (rd, rel) =>
+            On(Proto.MsgPong, (rd, rel) =>
             {
                 var now = Time.realtimeSinceStartup;
                 float sent = rd.F32(), r = now - sent;
@@ -250,7 +251,7 @@ namespace InsideCoop
             });
             // Alive packets come only from a partner whose Update has stopped. The first one marks
             // when the stall began, and Update clears the mark once normal traffic resumes.
-            On(MsgId.Alive, (rd, rel) =>
+            On(Proto.MsgAlive, (rd, rel) =>
             {
                 lastAliveAt = Time.realtimeSinceStartup;
                 if (partnerStillSince >= 0f) return;
@@ -259,7 +260,7 @@ namespace InsideCoop
             });
             // Logs only on a change. While partnerBusy is set, Update waits LostAfterLoading
             // instead of LostAfter.
-            On(MsgId.PartnerBusy, (rd, rel) =>
+            On(Proto.MsgBusy, (rd, rel) =>
             {
                 bool b = rd.U8() != 0;
                 if (b != partnerBusy)
@@ -286,7 +287,7 @@ namespace InsideCoop
             if (busy == ownBusy) return;
             ownBusy = busy;
             if (!Connected) return;
-            var m = Begin(MsgId.PartnerBusy);
+            var m = Begin(Proto.MsgBusy);
             m.U8(busy ? 1 : 0);
             Send(m, true);
         }
@@ -333,7 +334,7 @@ namespace InsideCoop
         {
             if (Current != Mode.Off) return false;
             if (!SteamLobby.SteamReady) { LastError = "Steam is not available"; return false; }
-            // The transport accepts any sender, and Receive then locks onto the first one as peer.
+            // The transport accepts any sender, and Receive then locks onto the first one to say Hello as peer.
             var t = WatchSteam(new SteamTransport { AcceptFilter = id => true }); // check at connect time
             Begin(Mode.Host, t);
             Lobby = new SteamLobby();
@@ -411,7 +412,7 @@ namespace InsideCoop
             t.OnPeerFailed += id =>
             {
                 if (Transport != t || id != peer) return;
-                var w = Begin(MsgId.Ping);
+                var w = Begin(Proto.MsgPing);
                 w.F32(Time.realtimeSinceStartup);
                 Send(w, true);
             };
@@ -484,8 +485,8 @@ namespace InsideCoop
             {
                 if (peer != 0)
                 {
-                    for (int i = 0; i < 3; i++) Send(Begin(MsgId.Disconnect), false);
-                    Send(Begin(MsgId.Disconnect), true);
+                    for (int i = 0; i < 3; i++) Send(Begin(Proto.MsgBye), false);
+                    Send(Begin(Proto.MsgBye), true);
                     Transport.Poll((a, b, c, d, f) => { }); // press the goodbye out
                 }
             }
@@ -550,7 +551,7 @@ namespace InsideCoop
             // was connected; say so now.
             if (ownBusy)
             {
-                var m = Begin(MsgId.PartnerBusy);
+                var m = Begin(Proto.MsgBusy);
                 m.U8(1);
                 Send(m, true);
             }
@@ -593,21 +594,21 @@ namespace InsideCoop
             string why = proto != Protocol ? "different INSIDE Coop version (host " + Plugin.Version + ", you " + version + ")" : null;
             if (why != null)
             {
-                var rej = Begin(MsgId.Reject);
+                var rej = Begin(Proto.MsgReject);
                 rej.Str(why);
                 Send(rej, true);
                 return;
             }
 
             PartnerName = name;
-            var wel = Begin(MsgId.Welcome);
+            var wel = Begin(Proto.MsgWelcome);
             wel.Str(LocalName());
             Send(wel, true);
             if (!Connected) SetConnected();
         }
 
         /// <summary>
-        /// A host adopts the first sender as peer and ignores everyone else, and a client listens
+        /// A host adopts the first sender of a Hello as peer and ignores everyone else, and a client listens
         /// only to its peer. The first byte picks the handler and the rest of the packet goes to it
         /// through r. Before the connection is made, only Hello, Welcome and Reject are handled. An
         /// exception in a handler is logged and goes no further.
@@ -617,7 +618,8 @@ namespace InsideCoop
             if (len < 1) return;
             if (IsHost)
             {
-                if (peer == 0) peer = from;
+                // Only a Hello makes a sender the partner, so trailing goodbyes are not adopted.
+                if (peer == 0) { if (buf[off] != Proto.MsgHello) return; peer = from; }
                 else if (from != peer) return;
             }
             else if (from != peer) return;
@@ -626,7 +628,7 @@ namespace InsideCoop
             r.Set(buf, off + 1, len - 1);
             var h = handlers[buf[off]];
             if (h == null) return;
-            if (!Connected && buf[off] != MsgId.Hello && buf[off] != MsgId.Welcome && buf[off] != MsgId.Reject) return;
+            if (!Connected && buf[off] != Proto.MsgHello && buf[off] != Proto.MsgWelcome && buf[off] != Proto.MsgReject) return;
             try { h(r, reliable); }
             catch (Exception e) { Plugin.Log.LogError("[Session] message " + buf[off] + " failed: " + e); }
         }
@@ -678,7 +680,7 @@ namespace InsideCoop
             if (IsClient && !Connected && now2 >= nextHello)
             {
                 nextHello = now2 + 0.5f;
-                var h = Begin(MsgId.Hello);
+                var h = Begin(Proto.MsgHello);
                 h.I32(Protocol);
                 h.Str(Plugin.Version);
                 h.Str(LocalName());
@@ -696,7 +698,7 @@ namespace InsideCoop
                 if (now2 >= nextPing)
                 {
                     nextPing = now2 + 1f;
-                    var p = Begin(MsgId.Ping);
+                    var p = Begin(Proto.MsgPing);
                     p.F32(now2);
                     // Pings 5, 10, 15 and so on are sent reliably.
                     Send(p, (++pings % 5) == 0); // every fifth ping reliably

@@ -8,6 +8,7 @@
  * that step numbers from an earlier session are not compared.
  */
 using HarmonyLib;
+using InsideCoop.Net;
 using InsideCoop.Util;
 using UnityEngine;
 
@@ -97,7 +98,7 @@ namespace InsideCoop.Coop
         /// </summary>
         public static void Init()
         {
-            Session.On(Msg.Boy, OnBoy);
+            Session.On(Proto.MsgBoy, OnBoy);
             SecondBoy.InputSource = RemoteInput;
             Session.OnConnected += Reset;
         }
@@ -123,7 +124,7 @@ namespace InsideCoop.Coop
 
         private static void SendOwn(Character mc)
         {
-            var w = Session.Begin(Msg.Boy);
+            var w = Session.Begin(Proto.MsgBoy);
             w.U32((uint)WorldSync.LoadGeneration);
             // Fewer than eight commands exist only during the first steps; for example, with
             // localSeq at 3, three are sent.

@@ -5,6 +5,7 @@
  * least a second before it is counted and logged, and a text is not logged twice in a row.
  */
 using HarmonyLib;
+using InsideCoop.Net;
 using InsideCoop.Util;
 using UnityEngine;
 
@@ -28,7 +29,7 @@ namespace InsideCoop.Coop
 
         public static void Init()
         {
-            Session.On(Msg.Digest, OnDigest);
+            Session.On(Proto.MsgDigest, OnDigest);
             Plugin.OnUpdate += Update;
         }
 
@@ -54,7 +55,7 @@ namespace InsideCoop.Coop
             nextSend = t + 0.5f;
             Boy own = SecondBoy.RealBoy;
             if (!own || GameManager.IsLoading()) return;
-            var w = Session.Begin(Msg.Digest);
+            var w = Session.Begin(Proto.MsgDigest);
             w.Str(Of(own));
             Session.Send(w, false);
         }

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
+using InsideCoop.Net;
 using InsideCoop.Util;
 using UnityEngine;
 
@@ -53,8 +54,8 @@ namespace InsideCoop.Coop
 
         public static void Init()
         {
-            Session.On(Msg.EnemyKills, OnEnemyKill);
-            Session.On(Msg.EnemyCaught, OnEnemyCatch);
+            Session.On(Proto.MsgEnemyKill, OnEnemyKill);
+            Session.On(Proto.MsgEnemyCatch, OnEnemyCatch);
         }
 
         // The enemy behind the Kill call being patched (the first type in the chain whose name is
@@ -121,7 +122,7 @@ namespace InsideCoop.Coop
             if (!copy && boy != SecondBoy.RealBoy) return false;
             string who = EnemyCaller();
             if (who == null) return false;
-            var w = Session.Begin(Msg.EnemyCaught);
+            var w = Session.Begin(Proto.MsgEnemyCatch);
             w.I32(WorldSync.LoadGeneration);
             // copy true means the host's copy of the client's boy, which on the client is its real
             // boy.
@@ -207,7 +208,7 @@ namespace InsideCoop.Coop
             if (who == null) return true;
             CopyKills++;
             Plugin.Log.LogInfo("[Enemies] " + who + " caught the partner's boy: telling them");
-            var w = Session.Begin(Msg.EnemyKills);
+            var w = Session.Begin(Proto.MsgEnemyKill);
             w.I32(WorldSync.LoadGeneration);
             w.Str(who);
             w.Bool(spawnState);

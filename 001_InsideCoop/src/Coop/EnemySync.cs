@@ -8,6 +8,7 @@
  * the client's AI, and so does every unit on a level load or disconnect.
  */
 using HarmonyLib;
+using InsideCoop.Net;
 using InsideCoop.Util;
 using System;
 using System.Collections.Generic;
@@ -113,7 +114,7 @@ namespace InsideCoop.Coop
 
         public static void Init()
         {
-            Session.On(PacketType.Enemies, OnEnemies);
+            Session.On(Proto.MsgEnemies, OnEnemies);
             Plugin.OnUpdate += Update;
             Plugin.OnLateUpdate += LateUpdate;
             // After a load nextScan is zeroed so the next Update rescans the new level, and every
@@ -299,7 +300,7 @@ namespace InsideCoop.Coop
             for (int i = 0; i < near.Count; i += MaxPerPacket)
             {
                 int n = Mathf.Min(MaxPerPacket, near.Count - i);
-                ByteWriter w = Session.Begin(PacketType.Enemies);
+                ByteWriter w = Session.Begin(Proto.MsgEnemies);
                 // The load generation lets the client drop packets sent for another load.
                 w.I32(WorldSync.LoadGeneration);
                 w.U8(n);

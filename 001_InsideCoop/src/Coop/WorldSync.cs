@@ -157,7 +157,7 @@ namespace InsideCoop.Coop
             if (overlap == null) overlap = KeepPartnerLoaded;
             if (Session.Connected && SubsceneCullingManager.instance != null)
                 SubsceneCullingManager.instance.AddLoadOverlapping(overlap);
-            if (Session.Current != Session.Role.None) wasClient = Session.IsClient;
+            if (Session.Current != Session.Mode.Off) wasClient = Session.IsClient;
             GoBackIfPending();
             GameManager gm = GM;
             if (!gm) return;

@@ -333,7 +333,7 @@ namespace InsideCoop.UI
         static void BuildSpecs()
         {
             specs.Clear();
-            if (Session.Current == Session.Mode.None)
+            if (Session.Current == Session.Mode.Off)
             {
                 ELobbyType t = Overlay.ParseLobbyType(Plugin.CfgLobbyType.Value);
                 bool steam = SteamLobby.SteamReady;
@@ -413,7 +413,7 @@ namespace InsideCoop.UI
         static string StatusText()
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            if (Session.Current == Session.Mode.None)
+            if (Session.Current == Session.Mode.Off)
             {
                 sb.Append(L("Два мальчика, один мир. Игра хоста решает, где вы; если один погибает, оба возвращаются к контрольной точке.\nВаше сохранение не меняется, пока вы в чужой игре.",
                             "Two boys, one world. The host's game decides where you are; when one of you dies, both go back to the checkpoint.\nYour own save is not touched while you play in someone else's game."));
@@ -436,7 +436,7 @@ namespace InsideCoop.UI
             if (!string.IsNullOrEmpty(Session.LastError)) sb.Append("\n<color=#f88>" + Session.LastError + "</color>");
             // Browser errors are only shown while no session exists, the only state in which the
             // game list is offered.
-            if (Session.Current == Session.Mode.None && !string.IsNullOrEmpty(LobbyBrowser.Error)) sb.Append("\n<color=#f88>" + LobbyBrowser.Error + "</color>");
+            if (Session.Current == Session.Mode.Off && !string.IsNullOrEmpty(LobbyBrowser.Error)) sb.Append("\n<color=#f88>" + LobbyBrowser.Error + "</color>");
             sb.Append("\n<color=#777>" + L("Ещё настройки: ", "More settings: ") + Plugin.CfgOverlayKey.Value.ToString() + "</color>");
             return sb.ToString();
         }

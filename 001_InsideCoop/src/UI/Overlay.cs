@@ -148,7 +148,7 @@ namespace InsideCoop.UI
             // Three layouts: with no session, the hosting and joining rows; with a session not yet
             // linked, only invite and cancel; once connected, regroup and stop. The name-tag
             // toggle and Close follow in every case.
-            if (Session.Current == Session.Mode.None)
+            if (Session.Current == Session.Mode.Off)
             {
                 var type = ParseLobbyType(Plugin.CfgLobbyType.Value);
 
@@ -241,7 +241,7 @@ namespace InsideCoop.UI
 
             // Starts a search by itself while Generation is still 0 and none is running, so the
             // list is not left empty the first time the menu opens with Steam ready.
-            if (Session.Current == Session.Mode.None && LobbyBrowser.Generation == 0
+            if (Session.Current == Session.Mode.Off && LobbyBrowser.Generation == 0
                 && !LobbyBrowser.Searching && SteamLobby.SteamReady)
                 LobbyBrowser.Refresh();
         }
@@ -257,7 +257,7 @@ namespace InsideCoop.UI
             sb.Append("<size=" + Mathf.RoundToInt(28f * Ui.Scale) + "><b>INSIDE Coop</b></size>  <color=#888>0.2.3   "
                       + Plugin.CfgOverlayKey.Value + " - close</color>\n");
 
-            if (Session.Current == Session.Mode.None)
+            if (Session.Current == Session.Mode.Off)
             {
                 sb.Append("<color=#aaa>Two boys, one world. The host's game decides where you are; when one of you dies, both go back to the checkpoint. Your partner's boy wears blue. Your own save is not touched while you play in someone else's game.</color>\n\n");
             }
@@ -287,7 +287,7 @@ namespace InsideCoop.UI
             if (!string.IsNullOrEmpty(Session.LastError)) sb.Append("\n<color=#f77>" + Session.LastError + "</color>");
             // Browser errors matter only on the host/join screen, so they are hidden once a
             // session exists.
-            if (!string.IsNullOrEmpty(LobbyBrowser.Error) && Session.Current == Session.Mode.None)
+            if (!string.IsNullOrEmpty(LobbyBrowser.Error) && Session.Current == Session.Mode.Off)
                 sb.Append("\n<color=#f77>" + LobbyBrowser.Error + "</color>");
 
             sb.Append("\n\n<color=#777>↑↓ choose   Enter do   ←→ change</color>");
@@ -396,7 +396,7 @@ namespace InsideCoop.UI
         private static void UpdateStatus(float sc)
         {
             // Shown only during a session, with the panel closed and the option on.
-            bool show = Plugin.CfgShowStatus.Value && Session.Current != Session.Mode.None && !Visible;
+            bool show = Plugin.CfgShowStatus.Value && Session.Current != Session.Mode.Off && !Visible;
             status.enabled = show;
             if (!show) return;
             status.fontSize = Mathf.RoundToInt(18f * sc);
