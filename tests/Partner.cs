@@ -1,12 +1,14 @@
 /*
  * The partner's game as a test plays it: a UdpTransport of the plugin's own that speaks the
  * session protocol with Session's messages, built with the plugin's ByteWriter and read with its
- * PacketReader.
+ * PacketReader. JoinPlugin and HostPlugin connect one to the plugin's own session.
  */
 using System;
 using System.Collections.Generic;
+using InsideCoop.Coop;
 using InsideCoop.Net;
 using InsideCoop.Util;
+using Xunit;
 
 namespace InsideCoop.Tests
 {
@@ -57,6 +59,33 @@ namespace InsideCoop.Tests
             var w = Msg(Proto.MsgWelcome);
             w.Str(name);
             Send(w);
+        }
+
+        /// <summary>The plugin hosts over UDP and a partner joins; back once the host's reload for him is done and his copy stands.</summary>
+        public static Partner JoinPlugin()
+        {
+            Assert.True(Session.HostUdp(0));
+            var p = Join(((UdpTransport)Session.Transport).LocalPort);
+            p.Hello();
+            Assert.True(GameFixture.Until(() => { p.Poll(); return Session.Connected && WorldSync.LoadGeneration > 0 && !GameManager.IsLoading() && SecondBoy.Boy; }), "the partner did not join");
+            return p;
+        }
+
+        /// <summary>A partner hosts and the plugin joins it from a freshly loaded level; back once connected with the host's copy.</summary>
+        public static Partner HostPlugin()
+        {
+            GameManager.Respawn();
+            Assert.True(GameFixture.Until(() => GameManager.IsPlaying() && !GameManager.IsLoading()));
+            var p = Host();
+            Assert.True(Session.JoinUdp("127.0.0.1", p.Transport.LocalPort));
+            bool welcomed = false;
+            Assert.True(GameFixture.Until(() =>
+            {
+                p.Poll();
+                if (!welcomed && p.Has(Proto.MsgHello)) { p.Welcome(); welcomed = true; }
+                return Session.Connected && SecondBoy.Boy;
+            }), "the plugin did not join");
+            return p;
         }
 
         public void Dispose() => Transport.Shutdown();

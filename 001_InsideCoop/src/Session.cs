@@ -597,6 +597,8 @@ namespace InsideCoop
                 var rej = Begin(Proto.MsgReject);
                 rej.Str(why);
                 Send(rej, true);
+                // The refused sender is no partner: the next Hello may come from another.
+                if (!Connected) peer = 0;
                 return;
             }
 
@@ -608,7 +610,7 @@ namespace InsideCoop
         }
 
         /// <summary>
-        /// A host adopts the first sender of a Hello as peer and ignores everyone else, and a client listens
+        /// A host adopts the first sender of a Hello as peer (until it refuses it) and ignores everyone else, and a client listens
         /// only to its peer. The first byte picks the handler and the rest of the packet goes to it
         /// through r. Before the connection is made, only Hello, Welcome and Reject are handled. An
         /// exception in a handler is logged and goes no further.

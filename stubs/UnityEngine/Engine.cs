@@ -4,7 +4,7 @@
  * Canvas.willRenderCanvases, then the destroys of the frame). Time advances by a fixed 1/60 s a
  * frame, scaled by timeScale; realtime is the process clock. Input keys are set by the host.
  * Application.CaptureScreenshot is the renderer's stand-in: it writes the text of each visible UI
- * Text to the file, so that a screen can be read.
+ * Text to the file (the rich-text tags b, i, size and color taken out), so that a screen can be read.
  */
 using System;
 using System.Collections.Generic;
@@ -136,7 +136,7 @@ namespace UnityEngine
             var sb = new StringBuilder();
             foreach (var t in UI.Text.Visible())
             {
-                string s = t.supportRichText ? Regex.Replace(t.text ?? "", "<[^>]*>", "") : t.text;
+                string s = t.supportRichText ? Regex.Replace(t.text ?? "", "</?(b|i|size|color)(=[^>]*)?>", "") : t.text;
                 if (!string.IsNullOrEmpty(s)) sb.AppendLine(s);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));

@@ -60,7 +60,10 @@ namespace UnityEngine.UI
         /// <summary>Texts that are drawn: enabled, active, and under an enabled canvas.</summary>
         internal static IEnumerable<Text> Visible() =>
             Object.FindObjectsOfType<Text>().Where(t => t.enabled && t.GetComponentInParent<Canvas>() is Canvas c && c.enabled)
-                .OrderBy(t => t.GetComponentInParent<Canvas>().sortingOrder);
+                .OrderBy(t => t.GetComponentInParent<Canvas>().sortingOrder).ThenBy(t => HierarchyKey(t.transform), StringComparer.Ordinal);
+
+        /// <summary>Where a node sits in the hierarchy: its root's id, then the sibling index at each level.</summary>
+        static string HierarchyKey(Transform t) => t.parent == null ? t.GetInstanceID().ToString("D9") : HierarchyKey(t.parent) + "/" + t.GetSiblingIndex().ToString("D5");
     }
 
     public class RawImage : Graphic

@@ -44,7 +44,7 @@ namespace InsideCoop.Coop
             Session.On(Proto.MsgDeath, OnPartnerDeath);
             Session.OnConnected += OnConnected;
             Session.OnDisconnected += OnDisconnected;
-            GameManager.loadStarted += (_, __) => { Session.SetBusy(true); SecondBoy.Despawn(); BoySync.Reset(); };
+            GameManager.loadStarted += (_, __) => { Session.SetBusy(true); SecondBoy.Despawn(); BoySync.Reset(); respawnAt = -1f; };
             GameManager.loadFinished += (_, type) =>
             {
                 Session.SetBusy(false);
@@ -279,9 +279,10 @@ namespace InsideCoop.Coop
         [HarmonyPatch(typeof(Boy), nameof(Boy.Kill), new[] { typeof(bool) })]
         private static class LogKills
         {
-            static void Prefix(Boy __instance)
+            static void Prefix(Boy __instance, bool __runOriginal)
             {
-                if (!Session.Connected || __instance.isDead || SecondBoy.IsSecond(__instance)
+                // A kill that an earlier prefix refused is no kill.
+                if (!__runOriginal || !Session.Connected || __instance.isDead || SecondBoy.IsSecond(__instance)
                     || __instance != SecondBoy.RealBoy) return;
                 StackTrace trace = new StackTrace(2, false);
                 StringBuilder callers = new StringBuilder();

@@ -114,9 +114,10 @@ namespace InsideCoop.UI
         }
 
         /// <summary>
-        /// Below zero means not started; the first Animate call sets it.
+        /// NaN means not started (a skip early in the run moves start below zero); the first
+        /// Animate call sets it.
         /// </summary>
-        private static float start = -1f;
+        private static float start = float.NaN;
 
         // The jingle is played once from the embedded wav: SND_MEMORY with SND_ASYNC|
         // SND_NODEFAULT; the buffer stays pinned for the life of the process,
@@ -152,7 +153,7 @@ namespace InsideCoop.UI
         {
             // The start time and the jingle are set in the same frame so sound and picture line
             // up.
-            if (start < 0f)
+            if (float.IsNaN(start))
             {
                 start = Time.realtimeSinceStartup;
                 PlayJingle();
