@@ -14,7 +14,7 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -57,7 +57,6 @@ namespace UnityEngine
 
         internal static readonly List<Object> doomed = new List<Object>();
         public static void Destroy(Object o) { if (Alive(o)) lock (doomed) doomed.Add(o); }
-        public static void DestroyImmediate(Object o) { if (Alive(o)) o.Kill(); }
 
         internal static void EndOfFrame()
         {
@@ -79,7 +78,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type t) =>
             Live(t).Where(o => o is Component c ? c.go.activeInHierarchy : o is GameObject g && g.activeInHierarchy).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         internal static List<Object> Live(Type t)
         {
@@ -180,7 +178,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components) : this(name, components, true) { }
 
