@@ -187,7 +187,6 @@ public class SelectMenuItem : UIMenuItem
 
 public class UIMenuToggle : MonoBehaviour
 {
-    public bool isOn;
 }
 
 /// <summary>Shows an item highlighted or not: the label gets a marker.</summary>

@@ -3,8 +3,7 @@
  * in with its own id and name, on the local user's friends list or not, and acts at once through
  * the same in-memory Steam as the local user: it creates, joins and leaves lobbies, sets and reads
  * lobby data, sends and reads P2P packets, and makes Steam ask the local user's game to join a
- * lobby, as when the local user accepts its invite. It accepts every P2P session. LastOverlay
- * tells what the local user's overlay was last asked to open ("friends", "invite <lobby>").
+ * lobby, as when the local user accepts its invite. It accepts every P2P session.
  */
 namespace Steamworks
 {
@@ -19,7 +18,6 @@ namespace Steamworks
 
         public CSteamID Id => new CSteamID(account.Id);
         public string Name => account.Name;
-        public static string LastOverlay => SteamMemory.LastOverlay;
 
         public ulong CreateLobby(int maxMembers) => SteamMemory.CreateLobby(account, maxMembers);
 
@@ -29,8 +27,6 @@ namespace Steamworks
 
         public bool JoinLobby(ulong lobby) =>
             SteamMemory.JoinLobby(account, lobby) == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
-
-        public void LeaveLobby(ulong lobby) => SteamMemory.LeaveLobby(account, lobby);
 
         public bool SendP2PPacket(CSteamID to, byte[] data, int length, EP2PSend type, int channel) =>
             SteamMemory.Send(account, to.m_SteamID, data, (uint)length, type, channel);

@@ -3,7 +3,7 @@
  * (user, friends, matchmaking, P2P networking), all acting for the one local user over the
  * in-memory state of SteamMemory. Steam counts as running; Init signs in the local user under the
  * OS user name. Callbacks and call results wait until RunCallbacks, which the game calls once a
- * frame. The overlay is not drawn: it only remembers what it was last asked to open.
+ * frame. The overlay is not drawn.
  */
 using System;
 using System.Collections.Generic;
@@ -105,10 +105,9 @@ namespace Steamworks
                 return SteamMemory.Users.TryGetValue(steamIDFriend.m_SteamID, out var a) && a.Friend;
         }
 
-        public static void ActivateGameOverlay(string pchDialog) => SteamMemory.LastOverlay = pchDialog;
+        public static void ActivateGameOverlay(string pchDialog) { }
 
-        public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) =>
-            SteamMemory.LastOverlay = "invite " + steamIDLobby.m_SteamID;
+        public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) { }
     }
 
     public static class SteamMatchmaking

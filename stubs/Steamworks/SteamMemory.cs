@@ -46,7 +46,6 @@ namespace Steamworks
         public static Account Local;
         /// <summary>The lobbies of the last RequestLobbyList, by index.</summary>
         public static readonly List<ulong> Listed = new List<ulong>();
-        public static string LastOverlay = "";
 
         static readonly List<Action> pending = new List<Action>();
         static ulong nextAccount = 76561197960265729, nextLobby = 109775240917000001, nextCall = 1;

@@ -54,8 +54,7 @@ namespace UnityEngine
 
         public static void RunFrame()
         {
-            Time.unscaledDeltaTime = 1f / 60f;
-            Time.deltaTime = Time.unscaledDeltaTime * Time.timeScale;
+            Time.deltaTime = Time.fixedDeltaTime * Time.timeScale;
             Time.time += Time.deltaTime;
             fixedAccumulator += Time.deltaTime;
             while (fixedAccumulator >= Time.fixedDeltaTime - 1e-6f)
@@ -69,7 +68,6 @@ namespace UnityEngine
             Canvas.RaiseWillRender();
             Object.EndOfFrame();
             Input.EndFrame();
-            Time.frameCount++;
         }
 
         /// <summary>Tells every running behaviour that the application quits.</summary>
@@ -85,10 +83,8 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     public enum KeyCode
@@ -155,13 +151,13 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         /// <summary>Pixels per world unit of the plain orthographic view.</summary>
-        public float pixelsPerUnit = 100f;
+        const float PixelsPerUnit = 100f;
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
 
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
             Vector3 c = transform.position;
-            return new Vector3((p.x - c.x) * pixelsPerUnit + Screen.width / 2f, (p.y - c.y) * pixelsPerUnit + Screen.height / 2f, p.z - c.z);
+            return new Vector3((p.x - c.x) * PixelsPerUnit + Screen.width / 2f, (p.y - c.y) * PixelsPerUnit + Screen.height / 2f, p.z - c.z);
         }
     }
 

@@ -360,7 +360,6 @@ namespace UnityEngine
             get => m_parent != null ? m_parent.position + localPos : localPos;
             set => localPos = m_parent != null ? value - m_parent.position : value;
         }
-        public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion rotation { get => rot; set => rot = value; }
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
