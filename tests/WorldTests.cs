@@ -109,8 +109,11 @@ namespace InsideCoop.Tests
         }
 
         [Fact]
-        public void HostsLoadReachesTheClientWithItsDataAndNoOtherLoadRuns()
+        public void HostsLoadTakesTheClientFromItsTitleWithItsDataAndNoOtherLoadRuns()
         {
+            // The game as it starts: the title up over the level.
+            Resources.FindObjectsOfTypeAll<UnityEngine.UI.Text>().First(t => t.text == "PRESS ANY KEY").gameObject.SetActive(true);
+            Assert.True(GameEventManager.IsTitleMenu());
             using var p = Join();
             int mark = GameFixture.Mark;
             var started = GameManager.Load.NewChapter;
@@ -122,6 +125,7 @@ namespace InsideCoop.Tests
                 Assert.True(Pump(p, () => WorldSync.LoadGeneration == 1 && GameManager.IsPlaying() && !GameManager.IsLoading()));
             }
             finally { GameManager.loadStarted -= seen; }
+            Assert.False(GameEventManager.IsTitleMenu());
             Assert.Equal(GameManager.Load.Reload, started);   // the host decided its same-chapter load
             Assert.Equal(60f, Me.pos.x);
             Assert.Equal(new SavepointManager.SavepointIndex(1, 0), Savegame.GetCurrentSavepoint());

@@ -1,6 +1,6 @@
 /*
- * Stand-in of the game's flow and save: the game starts at its title screen and leaves it on any
- * key; a load takes a few frames, raises loadStarted and loadFinished and builds the plain level at
+ * Stand-in of the game's flow and save: the game starts with its level playing at the savepoint
+ * behind its title screen, which any key or a load takes away; a load takes a few frames, raises loadStarted and loadFinished and builds the plain level at
  * the savepoint; a death respawns at the savepoint after a short wait. The savegame holds the
  * checkpoint, the persistent level data and the user's progress, and is written to a file when a
  * savepoint is taken.
@@ -42,6 +42,8 @@ public static class GameStart
         cam.transform.position = new Vector3(0, 1, -10);
         cam.AddComponent<Camera>();
         Level.BoyPrefab(gm.boyPreprocessedPath);
+        Level.Build(Savegame.GetCurrentSavepoint());
+        gm.state = GameManager.State.Playing;
         MenuManager.Build();
     }
 }
@@ -49,7 +51,7 @@ public static class GameStart
 public class GameManager : PersistentBehaviour<GameManager>
 {
     public enum Load { Reload, SameChapter, NewChapter, Continue }
-    public enum State { Title, Loading, Playing }
+    public enum State { Loading, Playing }
 
     public static event Action<Load, SavepointManager.SavepointIndex> loadStarted;
     public static event Action<Load, Savepoint.CharacterType> loadFinished;
@@ -68,11 +70,12 @@ public class GameManager : PersistentBehaviour<GameManager>
     const int LoadFrames = 3;
     const float RespawnAfter = 2f;
 
-    internal static bool Title => instance && instance.state == State.Title;
+    /// <summary>The title screen is up, over the level that plays behind it.</summary>
+    internal static bool Title => instance && instance.title && instance.title.activeSelf;
     public static bool IsPaused => instance && instance.isPaused;
     public static bool IsPlaying() => instance && instance.state == State.Playing;
     public static bool IsLoading() => instance && instance.loadRoutine != null;
-    public static bool GameIsStarted() => instance && instance.state != State.Title;
+    public static bool GameIsStarted() => instance && !Title;
     public static bool IsWaintingOnUser() => Title;
 
     void Awake()
@@ -107,6 +110,7 @@ public class GameManager : PersistentBehaviour<GameManager>
         loadingAt = index;
         state = State.Loading;
         respawnAt = -1f;
+        if (title) title.SetActive(false);
         Savegame.SetSavepoint(index.subscene, index.savepoint);
         loadStarted?.Invoke(load, index);
         Level.Unload();
@@ -115,8 +119,7 @@ public class GameManager : PersistentBehaviour<GameManager>
     void Update()
     {
         Steamworks.SteamAPI.RunCallbacks();
-        if (title) title.SetActive(state == State.Title);
-        if (state == State.Title)
+        if (Title)
         {
             if (Input.anyKeyDown) StartSceneLoad(Load.Continue, Savegame.GetCurrentSavepoint());
             return;
