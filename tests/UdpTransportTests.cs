@@ -103,6 +103,17 @@ namespace InsideCoop.Tests
         }
 
         [Fact]
+        public void DatagramsHeldByTheLagSimulationStillLeaveAtShutdown()
+        {
+            UdpTransport.SimLatencyMs = 1000f;
+            Assert.True(client.Send(1, new byte[] { 9 }, 1, false));
+            client.Shutdown();
+
+            Assert.True(Pump(() => got.Count > 0, pollClient: false));
+            Assert.Equal(new byte[] { 9 }, Assert.Single(got));
+        }
+
+        [Fact]
         public void GarbageDatagramsAreIgnoredAndTrafficBehindThemGetsThrough()
         {
             using (var raw = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))

@@ -356,6 +356,8 @@ namespace InsideCoop.Net
                 closed = true;
                 foreach (Peer p in peers.Values) p.Closed = true;
                 peers.Clear();
+                // What the lag simulation holds still goes out, such as the goodbye.
+                foreach (Held h in held) Put(h.To, h.Data, h.Data.Length);
                 held.Clear();
                 socket.Close();
             }
