@@ -126,14 +126,20 @@ namespace BepInEx.Configuration
         internal void Save()
         {
             var lines = new List<string>();
-            foreach (var g in entries.GroupBy(e => e.section))
+            // The settings that the file holds and that are not bound yet stay in it as they are.
+            var kept = read.Where(r => !entries.Any(e => (e.section, e.key) == r.Key))
+                           .Select(r => (section: r.Key.Item1, key: r.Key.Item2, description: (string)null, text: (Func<string>)(() => r.Value)));
+            foreach (var g in entries.Concat(kept).GroupBy(e => e.section))
             {
                 lines.Add("[" + g.Key + "]");
-                foreach (var e in g) { lines.Add("# " + e.description); lines.Add(e.key + " = " + e.text()); }
+                foreach (var e in g) { if (e.description != null) lines.Add("# " + e.description); lines.Add(e.key + " = " + e.text()); }
                 lines.Add("");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllLines(path, lines);
+            // Written whole beside the file, then moved over it: a reader gets the old file or the new one.
+            string part = path + "." + Environment.ProcessId;
+            File.WriteAllLines(part, lines);
+            File.Move(part, path, true);
         }
     }
 }
