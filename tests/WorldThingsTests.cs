@@ -55,7 +55,9 @@ namespace InsideCoop.Tests
         {
             using var p = Partner.HostPlugin();
             Boy own = ScriptGlobals.boy, copy = SecondBoy.Boy;
-            own.Teleport(new Vector3(64, 0, 0), Vector3.zero);
+            // The partner boards far from this player's boy, whose game then unloads that part.
+            own.Teleport(Vector3.zero, Vector3.zero);
+            copy.Teleport(new Vector3(66, 0, 0), Vector3.zero);
             GameFixture.Frames(2);
             var sub = Named<SubmarineBoyInteraction>("Submarine");
             void Sub(bool inside, float x)
@@ -73,9 +75,11 @@ namespace InsideCoop.Tests
             Assert.False(copy.isCharacterActive);
             Assert.Equal(75f, sub.transform.position.x, 2);
             Assert.Equal(75f, copy.pos3.x, 2);
-            Sub(false, 76);
+            Assert.True(GameFixture.Until(() => !sub.gameObject.activeInHierarchy));
+            Sub(false, 90);
             Assert.True(GameFixture.Until(() => copy.isCharacterActive));
             Assert.Null(sub.boyInside);
+            Assert.Equal(90f, copy.pos3.x, 2);
             Assert.False(SubmarineSync.OwnHidden);
 
             sub.TeleportBoyInside(own);

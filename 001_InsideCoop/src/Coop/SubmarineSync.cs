@@ -60,7 +60,9 @@ namespace InsideCoop.Coop
             ulong id = r.U64();
             Vector3 pos = r.Vec3();
             SubmarineBoyInteraction sub = null;
-            foreach (SubmarineBoyInteraction s in Object.FindObjectsOfType<SubmarineBoyInteraction>())
+            // Also in a part of the level that this game has switched off: far from this player's
+            // boy, the copy hidden inside no longer keeps it loaded.
+            foreach (SubmarineBoyInteraction s in Resources.FindObjectsOfTypeAll<SubmarineBoyInteraction>())
                 if (BodySync.PathId(s.transform) == id) sub = s;
             Boy copy = SecondBoy.Boy;
             if (!sub || !copy) return;
