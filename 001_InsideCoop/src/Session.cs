@@ -51,7 +51,7 @@ namespace InsideCoop
 
         /// <summary>
         /// The partner's transport id. Zero means no partner, and Send drops every message while it
-        /// is zero. A UDP client uses 1, and a host adopts the first sender it hears.
+        /// is zero. A UDP client uses 1, and a host takes the sender of the first Hello it hears.
         /// </summary>
         static ulong peer;
         /// <summary>
@@ -473,7 +473,7 @@ namespace InsideCoop
         }
 
         /// <summary>
-        /// Does nothing when no session runs. It sends three unreliable Disconnect messages and one
+        /// Does nothing when no session runs. It sends three unreliable Proto.MsgBye messages and one
         /// reliable one, then polls once with an empty receiver, so anything that arrives in that
         /// poll is dropped.
         /// </summary>
@@ -517,7 +517,7 @@ namespace InsideCoop
             {
                 // Keep the world; wait for a new client.
                 Plugin.Log.LogInfo("[Session] partner " + why + " (" + LinkReport() + "), waiting for a player again");
-                // Clearing peer afterwards lets Receive adopt the next sender as the new partner.
+                // Clearing peer afterwards lets the sender of the next Hello become the new partner.
                 try { Transport.ClosePeer(peer); } catch { }
                 bool was = Connected;
                 Connected = false;
@@ -610,10 +610,11 @@ namespace InsideCoop
         }
 
         /// <summary>
-        /// A host adopts the first sender of a Hello as peer (until it refuses it) and ignores everyone else, and a client listens
-        /// only to its peer. The first byte picks the handler and the rest of the packet goes to it
-        /// through r. Before the connection is made, only Hello, Welcome and Reject are handled. An
-        /// exception in a handler is logged and goes no further.
+        /// A host adopts the first sender of a Hello as peer (until it refuses it) and ignores
+        /// everyone else, and a client listens only to its peer. The first byte picks the handler
+        /// and the rest of the packet goes to it through r. Before the connection is made, only
+        /// Hello, Welcome and Reject are handled. An exception in a handler is logged and goes no
+        /// further.
         /// </summary>
         static void Receive(ulong from, byte[] buf, int off, int len, bool reliable)
         {
@@ -670,7 +671,7 @@ namespace InsideCoop
                 return;
             }
 
-            // Receive can call Stop, for example on Reject or Disconnect, which sets Transport to
+            // Receive can call Stop, for example on Reject or Proto.MsgBye, which sets Transport to
             // null. That is why Transport is checked again right after.
             try { Transport.Poll(Receive); }
             catch (Exception e) { Plugin.Log.LogError("[Session] poll: " + e); }

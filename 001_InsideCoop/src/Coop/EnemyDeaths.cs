@@ -1,10 +1,11 @@
 /*
  * Makes the host the only side that decides enemy kills and catches. The Boy.Kill and
  * Character.Kill prefixes run KillPrefix: on the client an enemy kill of the player's own boy is
- * skipped, and on the host an enemy kill of the copy sends an EnemyKills packet, which OnEnemyKill
- * turns into a real kill of the partner's boy. Caught forwards catch animations the same way
- * through EnemyCaught. Whether a kill came from an enemy is decided by walking the call stack for
- * a type named in Enemies, and SecondBoy.AllowKill lets kills ordered by the host pass the checks.
+ * skipped, and on the host an enemy kill of the copy sends a Proto.MsgEnemyKill packet, which
+ * OnEnemyKill turns into a real kill of the partner's boy. Caught forwards catch animations the
+ * same way through Proto.MsgEnemyCatch. Whether a kill came from an enemy is decided by walking
+ * the call stack for a type named in Enemies, and SecondBoy.AllowKill lets kills ordered by the
+ * host pass the checks.
  */
 using System;
 using System.Collections.Generic;
@@ -198,7 +199,7 @@ namespace InsideCoop.Coop
                     Plugin.Log.LogInfo("[Enemies] " + culprit + " would kill my boy here; the host's game decides");
                 }
                 // Returning false skips the original Kill, so the boy lives on unless the host's
-                // EnemyKills packet arrives.
+                // Proto.MsgEnemyKill packet arrives.
                 return false;
             }
             // On the host only the copy's enemy kills are reported; the host's own boy dies

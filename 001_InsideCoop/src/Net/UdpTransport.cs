@@ -1,6 +1,6 @@
 /*
  * Carries the session over plain UDP, for direct connections by address. The host binds its port
- * on every interface and gives each remote endpoint a peer id of its own; the client binds an
+ * on every IPv4 address and gives each remote endpoint a peer id of its own; the client binds an
  * ephemeral port and talks only to its one host, peer 1. Every datagram starts with one kind
  * byte. Unreliable data follows it as it is. Reliable data is cut into pieces of at most
  * MaxUnreliableSize bytes, each with a 32-bit little-endian sequence number; the receiver acks
