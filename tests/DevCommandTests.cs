@@ -5,6 +5,7 @@
  */
 using System.Text.RegularExpressions;
 using InsideCoop.Coop;
+using UnityEngine;
 using Xunit;
 
 namespace InsideCoop.Tests
@@ -73,10 +74,13 @@ namespace InsideCoop.Tests
         [Fact]
         public void JitterRunsItsFramesAndReportsHowTheCopyHeldUp()
         {
+            using var p = Partner.JoinPlugin();
             int mark = GameFixture.Mark;
-            GameFixture.Run("jitter 5");
-            Assert.Contains("[Jitter] 5 frames of 0-40 ms extra each", GameFixture.LogSince(mark));
-            Assert.True(GameFixture.Until(() => GameFixture.LogSince(mark).Contains("[Jitter] done after 5 frames: the copy snapped 0 times")));
+            GameFixture.Run("jitter 30");
+            Assert.Contains("[Jitter] 30 frames of 0-40 ms extra each", GameFixture.LogSince(mark));
+            // A report far from the copy during the run makes it snap once.
+            p.Send(WorldTests.BoyMsg(1, new[] { 0f }, new Vector2(SecondBoy.Boy.pos.x + 3, 0), flags: 8), false);
+            Assert.True(GameFixture.Until(() => GameFixture.LogSince(mark).Contains("[Jitter] done after 30 frames: the copy snapped 1 times")));
         }
     }
 }

@@ -21,9 +21,9 @@ namespace InsideCoop.Tests
         {
             string log = GameFixture.Log;
             Assert.Contains("INSIDE Coop 0.2.3 loaded", log);
-            Assert.Contains("[Enemies] ", log);
-            Assert.Contains("[Followers] ", log);
-            Assert.Contains("[EnemySync] ", log);
+            Assert.Matches(@"\[Enemies\] [1-9]\d* enemy methods see both boys", log);
+            Assert.Matches(@"\[Followers\] [1-9]\d* methods follow the host", log);
+            Assert.Matches(@"\[EnemySync\] [1-9]\d* enemy AI methods follow the host", log);
             Assert.Contains("[CoopMenu] co-op entry added", log);
             Assert.Contains(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
 
@@ -41,7 +41,7 @@ namespace InsideCoop.Tests
         {
             string bootLog = Path.Combine(BepInEx.Paths.BepInExRootPath, "InsideCoop.Boot.log");
             Assert.Contains("entry point: UnityEngine.Application", File.ReadAllText(bootLog));
-            Assert.Contains("hook failed", File.ReadAllText(bootLog));
+            Assert.Contains("patched UnityEngine.dll ready", File.ReadAllText(bootLog));
 
             // An entry type whose static constructor calls Chainloader.Initialize and then throws.
             var asm = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition("EntryTest", new Version(1, 0)), "EntryTest.dll", ModuleKind.Dll);

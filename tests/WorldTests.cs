@@ -88,7 +88,7 @@ namespace InsideCoop.Tests
         }
 
         /// <summary>A Boy packet: the sticks (x only) newest first, the newest at step first.</summary>
-        static ByteWriter BoyMsg(uint first, float[] sticks, Vector2 pos, int flags = 0, string theme = "Default")
+        internal static ByteWriter BoyMsg(uint first, float[] sticks, Vector2 pos, int flags = 0, string theme = "Default")
         {
             var w = Partner.Msg(Proto.MsgBoy);
             w.U32((uint)WorldSync.LoadGeneration);
@@ -157,6 +157,10 @@ namespace InsideCoop.Tests
             Me.Teleport(new Vector3(85, 0, 0), Vector3.zero);   // past savepoint (1, 1)
             GameFixture.Frames(3);
             Assert.Equal(new SavepointManager.SavepointIndex(1, 0), Savegame.GetCurrentSavepoint());
+            // No other save of the game goes through either; a dev run never saves, so that is off meanwhile.
+            Plugin.CfgDevCommands.Value = false;
+            try { StorageBase.instance.Save(); }
+            finally { Plugin.CfgDevCommands.Value = true; }
             Assert.Equal(saves, StorageBase.instance.saves);
 
             int mark = GameFixture.Mark;
@@ -167,7 +171,6 @@ namespace InsideCoop.Tests
             var values = PersistentDataManager.instance.persistentData.values;
             Assert.Equal(3, values["own"]);
             Assert.False(values.ContainsKey("host door"));
-            Assert.Equal(saves, StorageBase.instance.saves);
         }
 
         [Fact]

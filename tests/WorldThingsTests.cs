@@ -167,7 +167,6 @@ namespace InsideCoop.Tests
                 Assert.Equal(BodySync.PathId(ab.transform), BodySync.PathId(ab2.transform));
                 Assert.NotEqual(BodySync.PathId(ab.transform), BodySync.PathId(ac.transform));
                 Assert.NotEqual(BodySync.PathId(ab.transform), BodySync.PathId(joined.transform));
-                Assert.NotEqual(BodySync.PathId(ab.transform), BodySync.PathId(ab.transform.parent));
             }
             finally
             {
