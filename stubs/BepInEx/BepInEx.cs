@@ -18,8 +18,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour

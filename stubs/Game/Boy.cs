@@ -43,9 +43,8 @@ public class BoySwimState : BoyState { }
 public class BoyCustomAnimState : BoyState
 {
     public readonly AnimNode anim;
-    public readonly float ragdollFraction;
     public float time;
-    public BoyCustomAnimState(AnimNode anim, float ragdollFraction) { this.anim = anim; this.ragdollFraction = ragdollFraction; }
+    public BoyCustomAnimState(AnimNode anim) { this.anim = anim; }
 }
 
 /// <summary>A custom animation the story or an enemy plays on a boy.</summary>
@@ -59,7 +58,7 @@ public static class BoyUtils
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void StartCustomAnim(Boy boy, AnimNode anim, float ragdollFraction, Boy.AffectMode affectMode)
     {
-        boy.state = new BoyCustomAnimState(anim, ragdollFraction);
+        boy.state = new BoyCustomAnimState(anim);
     }
 }
 

@@ -149,14 +149,13 @@ public static class SoundEngine
 /// <summary>Audio key objects register with the sound engine while they live.</summary>
 public class AudioKeyObject : MonoBehaviour
 {
-    public static int registered;
     public static class AkGameObjs { public static readonly object global = new object(); }
 
     void Awake() => RegisterKeyObject();
     void OnDestroy() => UnRegisterKeyObject();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RegisterKeyObject() => registered++;
+    public void RegisterKeyObject() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UnRegisterKeyObject() => registered--;
+    public void UnRegisterKeyObject() { }
 }

@@ -345,7 +345,6 @@ public class SubmarineBoyInteraction : MonoBehaviour
 
 public class EndCredits : MonoBehaviour
 {
-    public bool showing, restart;
-    public void ShowCredits() => showing = true;
-    public void SetRestartState() { showing = false; restart = true; }
+    public void ShowCredits() { }
+    public void SetRestartState() { }
 }

@@ -83,7 +83,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float fixedDeltaTime { get; set; } = 1f / 60f;
+        public static float fixedDeltaTime { get; } = 1f / 60f;
         public static float timeScale { get; set; } = 1f;
     }
 
@@ -98,25 +98,17 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
-        static string typed = "", typedNext = "";
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool anyKeyDown { [MethodImpl(MethodImplOptions.NoInlining)] get => down.Count > 0; }
-        public static string inputString => typed;
+        /// <summary>The host types no characters.</summary>
+        public static string inputString => "";
 
         /// <summary>The host's part: a key goes down (and stays held until Release).</summary>
         public static void Press(KeyCode k) { if (held.Add(k)) down.Add(k); }
         public static void Release(KeyCode k) => held.Remove(k);
-        /// <summary>The host's part: characters typed, seen as inputString in the next frame.</summary>
-        public static void Type(string s) => typedNext += s;
-
-        internal static void EndFrame()
-        {
-            down.Clear();
-            typed = typedNext;
-            typedNext = "";
-        }
+        internal static void EndFrame() => down.Clear();
     }
 
     public static class Application
@@ -165,7 +157,6 @@ namespace UnityEngine
     {
         public static void Log(object m) => Console.WriteLine(m);
         public static void LogWarning(object m) => Console.WriteLine("Warning: " + m);
-        public static void LogError(object m) => Console.Error.WriteLine("Error: " + m);
         public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
 }

@@ -251,7 +251,6 @@ namespace UnityEngine
             foreach (var c in go.comps) if (c is T t && !c.destroyed) return t;
             return default;
         }
-        public Component GetComponent(Type type) => go.comps.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T[] GetComponents<T>() => go.comps.Where(c => !c.destroyed).OfType<T>().ToArray();
 
         public T GetComponentInParent<T>()

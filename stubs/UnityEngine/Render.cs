@@ -107,7 +107,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material[] sharedMaterials = new Material[0];
         public Material sharedMaterial
         {
