@@ -1,9 +1,9 @@
 /*
  * Stand-in of the game's flow and save: the game starts with its level playing at the savepoint
- * behind its title screen, which any key or a load takes away; a load takes a few frames, raises loadStarted and loadFinished and builds the plain level at
- * the savepoint; a death respawns at the savepoint after a short wait. The savegame holds the
- * checkpoint, the persistent level data and the user's progress, and is written to a file when a
- * savepoint is taken.
+ * behind its title screen, which any key or a load takes away; a load takes a few frames, raises
+ * loadStarted and loadFinished and builds the plain level at the savepoint; a death respawns at the
+ * savepoint after a short wait. The savegame holds the checkpoint, the persistent level data and
+ * the user's progress, and is written to a file when a savepoint is taken.
  */
 using System;
 using System.Collections.Generic;
