@@ -392,6 +392,8 @@ namespace InsideCoop
                     Status = "";
                     return;
                 }
+                // A session started while the join waited keeps running, and this lobby is left.
+                if (Current != Mode.Off) { l.Leave(); return; }
                 Lobby = l;
                 // Only the lobby owner is accepted, the same id that becomes peer below.
                 var t = WatchSteam(new SteamTransport { AcceptFilter = id => id == owner });

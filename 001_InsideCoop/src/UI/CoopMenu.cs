@@ -155,6 +155,9 @@ namespace InsideCoop.UI
             entry.GetComponent<SelectMenuItem>().nextMenu = pageObject;
             entryText = entry.transform.Find("Text").GetComponent<Text>();
 
+            // The templates made for an earlier menu are not needed any more.
+            if (rowTemplate) UnityEngine.Object.Destroy(rowTemplate);
+            if (statusTemplate) UnityEngine.Object.Destroy(statusTemplate);
             // The copied rows are the game's own toggles with their own logic and content cut away.
             rowTemplate = UnityEngine.Object.Instantiate(rowSource.gameObject);
             // Clones made from an inactive template start inactive, so Refresh decides which rows
