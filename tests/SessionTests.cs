@@ -5,7 +5,6 @@
  */
 using System.Reflection;
 using InsideCoop.Net;
-using InsideCoop.Util;
 using UnityEngine;
 using Xunit;
 

@@ -64,7 +64,7 @@ namespace InsideCoop
             // The Harmony id is the plugin Guid. PatchAll applies the attribute patches in this
             // assembly, and the three classes after it add their patches by hand on the same
             // instance.
-            var harmony = new HarmonyLib.Harmony(Guid);
+            var harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(Plugin).Assembly);
             EnemyTargets.Patch(harmony);
             HostLed.Patch(harmony);

@@ -3,7 +3,6 @@
  * render textures and Blit to copy them, materials and renderers that only hold their references,
  * fonts, and the legacy Animation with states whose time advances while they are enabled.
  */
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -149,8 +149,8 @@ namespace InsideCoop.Coop
         }
 
         // Where a boy's enemies end him.
-        [HarmonyLib.HarmonyPatch(typeof(Boy), nameof(Boy.Kill), new[] { typeof(bool) })]
-        [HarmonyLib.HarmonyPriority(Priority.VeryHigh)]
+        [HarmonyPatch(typeof(Boy), nameof(Boy.Kill), new[] { typeof(bool) })]
+        [HarmonyPriority(Priority.VeryHigh)]
         private static class Kills
         {
             // Refused for the client's own boy when an enemy does it; on the host, an enemy's kill of
@@ -168,8 +168,8 @@ namespace InsideCoop.Coop
         }
 
         // The same check for a kill that goes through the base class.
-        [HarmonyLib.HarmonyPatch(typeof(Character), nameof(Character.Kill), new[] { typeof(bool) })]
-        [HarmonyLib.HarmonyPriority(Priority.VeryHigh)]
+        [HarmonyPatch(typeof(Character), nameof(Character.Kill), new[] { typeof(bool) })]
+        [HarmonyPriority(Priority.VeryHigh)]
         private static class CharacterKills
         {
             // Characters that are not boys always run the original Kill; boys share the Boy.Kill

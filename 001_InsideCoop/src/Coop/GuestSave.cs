@@ -8,8 +8,6 @@
  */
 using System;
 using System.IO;
-using HarmonyLib;
-using UnityEngine;
 
 namespace InsideCoop.Coop
 {

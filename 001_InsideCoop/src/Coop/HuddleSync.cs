@@ -1,5 +1,4 @@
 using HarmonyLib;
-using InsideCoop.Net;
 using UnityEngine;
 
 namespace InsideCoop.Coop

@@ -32,7 +32,7 @@ namespace InsideCoop.Coop
                 __state = __instance == SecondBoy.CopyInput && __instance != null && !SecondBoy.InCopyContext && Session.Connected;
                 if (__state) SecondBoy.Enter();
             }
-            private static System.Exception Finalizer(System.Exception __exception, bool __state)
+            private static Exception Finalizer(Exception __exception, bool __state)
             {
                 if (__state) SecondBoy.Exit();
                 return __exception;
@@ -59,7 +59,7 @@ namespace InsideCoop.Coop
                 // unchanged.
                 __state = EnterIf(SecondBoy.IsSecond(__instance.boyUsingHat_internal));
             }
-            private static System.Exception Finalizer(System.Exception __exception, bool __state)
+            private static Exception Finalizer(Exception __exception, bool __state)
             {
                 if (__state) SecondBoy.Exit();
                 return __exception;
@@ -76,7 +76,7 @@ namespace InsideCoop.Coop
             {
                 __state = EnterIf(IsCopyCollider(coll));
             }
-            private static System.Exception Finalizer(System.Exception __exception, bool __state)
+            private static Exception Finalizer(Exception __exception, bool __state)
             {
                 if (__state) SecondBoy.Exit();
                 return __exception;

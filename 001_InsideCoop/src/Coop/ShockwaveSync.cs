@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using InsideCoop.Util;
 using UnityEngine;
 
 namespace InsideCoop.Coop

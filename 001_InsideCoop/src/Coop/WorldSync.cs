@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
-using BepInEx.Logging;
 using HarmonyLib;
 using InsideCoop.Net;
 using InsideCoop.Util;

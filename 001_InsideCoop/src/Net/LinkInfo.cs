@@ -2,10 +2,6 @@
  * Holds a snapshot of a network link's state and prints it as one line, such as "up, relay, 3
  * packets (1200 bytes) queued" or "down, error 5".
  */
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using Steamworks;
-
 namespace InsideCoop.Net
 {
     // State of the network link, readable as one line.

@@ -7,9 +7,7 @@
  * title, pause or overlay menu is up.
  */
 using System;
-using HarmonyLib;
-using InsideCoop.Coop;
-using Steamworks;
+using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityInput = UnityEngine.Input;
@@ -33,7 +31,7 @@ namespace InsideCoop.UI
 
         private static Texture2D logoTex, titleTex, subTex, urlTex;
         private static byte[] wav;                     // pinned for PlaySound
-        private static System.Runtime.InteropServices.GCHandle wavPin;
+        private static GCHandle wavPin;
         private static RectTransform root;
         private static RawImage bg, logo, title, sub, url;
         private static Text credit;
@@ -43,7 +41,7 @@ namespace InsideCoop.UI
         /// <summary>
         /// SetLastError lets PlayJingle read the failure code with Marshal.GetLastWin32Error.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "PlaySound", SetLastError = true)]
+        [DllImport("winmm.dll", EntryPoint = "PlaySound", SetLastError = true)]
         private static extern bool PlaySound(IntPtr sound, IntPtr module, uint flags);
 
         // All assets live in the plugin dll as embedded resources.
@@ -128,10 +126,10 @@ namespace InsideCoop.UI
             try
             {
                 // Pinned only once, even if the jingle is played again.
-                if (!wavPin.IsAllocated) wavPin = System.Runtime.InteropServices.GCHandle.Alloc(wav, System.Runtime.InteropServices.GCHandleType.Pinned);
+                if (!wavPin.IsAllocated) wavPin = GCHandle.Alloc(wav, GCHandleType.Pinned);
                 bool ok = PlaySound(wavPin.AddrOfPinnedObject(), IntPtr.Zero, SND_MEMORY | SND_ASYNC | SND_NODEFAULT);
                 Plugin.Log.LogInfo("splash: started, jingle " + (ok ? "playing" : "failed ("
-                    + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ")"));
+                    + Marshal.GetLastWin32Error() + ")"));
             }
             catch (Exception e) { Plugin.Log.LogWarning("splash sound: " + e.Message); }
         }
