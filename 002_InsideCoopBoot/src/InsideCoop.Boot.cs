@@ -110,7 +110,7 @@ namespace InsideCoop.Boot
                     // These three instructions go before the old first instruction, so the
                     // original body now starts at index 3.
                     il.InsertBefore(first, il.Create(OpCodes.Ldstr, LogFile));
-                    il.InsertBefore(first, il.Create(OpCodes.Ldstr, "entry point runs: " + entry?.DeclaringType.FullName + Environment.NewLine));
+                    il.InsertBefore(first, il.Create(OpCodes.Ldstr, "entry point runs: " + entry.DeclaringType.FullName + Environment.NewLine));
                     il.InsertBefore(first, il.Create(OpCodes.Call, logAppend));
                     var body = entry.Body;
                     // The last instruction is taken as the return; the catch block's code is

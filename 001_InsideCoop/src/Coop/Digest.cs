@@ -38,13 +38,12 @@ namespace InsideCoop.Coop
         /// '-', a missing theme is empty, facing 0 counts as 'L', and a null boy gives an empty
         /// string.
         /// </summary>
-        private static
-            string Of(Boy b) => !b
+        private static string Of(Boy b) => !b
             ? ""
             : (b.state ? b.state.GetType().Name : "-") + "|"
             + (b.visualBoy && b.visualBoy.state ? b.visualBoy.state.GetType().Name : "-") + "|"
             + (b.visualBoy && b.visualBoy.theme ? b.visualBoy.theme.name : "") + "|"
-+ (b.facing > 0 ? "R" : "L");
+            + (b.facing > 0 ? "R" : "L");
 
         private static void Update()
         {
@@ -85,8 +84,7 @@ namespace InsideCoop.Coop
             {
                 logged = what;
                 Mismatches++;
-                Boy me = b;
-                Plugin.Log.LogWarning("[Desync] " + what + " at " + me.pos3.ToString("F1") + " level " + Application.loadedLevelName
+                Plugin.Log.LogWarning("[Desync] " + what + " at " + b.pos3.ToString("F1") + " level " + Application.loadedLevelName
                     + " savepoint " + Savegame.GetCurrentSavepoint());
             }
         }

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
@@ -89,7 +88,6 @@ namespace InsideCoop.Coop
             Plugin.Log.LogInfo($"[Boy2] prefab active={prefab.activeSelf} clone active={clone.activeSelf} boy={(Boy ? $"{Boy.name} activeSelf={Boy.gameObject.activeSelf} enabled={Boy.enabled}" : "null")}");
 
             // wake him as the current boy, with the live BoyAudio set aside
-            var me = ScriptGlobals.boy;
             ScriptGlobals.boy = Boy;
             try
             {
@@ -109,7 +107,7 @@ namespace InsideCoop.Coop
                 // left; with height 1.6 that is 0.8 down.
                 Boy.PlaceCharacter(main.pos3 - Vector3.up * main.properties.height * 0.5f + Vector3.left * 1.2f);
             }
-            finally { ScriptGlobals.boy = me; }
+            finally { ScriptGlobals.boy = main; }
             // A failed tint is only logged, so the spawned boy is kept untinted.
             try { Tint(Boy); }
             catch (Exception e) { Plugin.Log.LogWarning("[Boy2] tint failed: " + e.Message); }

@@ -285,8 +285,7 @@ namespace InsideCoop.Dev
             // Each getter runs inside try, so a throwing call prints "!" plus the exception type
             // name instead of aborting the whole report. The bool return value is not used.
             Func<string, Func<object>, bool> add = (k, v) => { object val; try { val = v(); } catch (Exception e) { val = "!" + e.GetType().Name; } sb.Append(k + "=" + val + " "); return true; };
-            // gm is boxed to object so both branches of the conditional share one type.
-            add("gm.state", () => gm ? (object)gm.state : "none");
+            add("gm.state", () => gm ? gm.state : "none");
             add("started", () => GameManager.GameIsStarted());
             add("waitingOnUser", () => GameManager.IsWaintingOnUser());
             add("userInit", () => User.IsInitialized);
@@ -295,7 +294,7 @@ namespace InsideCoop.Dev
             add("pressStart", () => TitleManager.IsPressStartShowing());
             add("message", () => MessageManager.AnyActive());
             add("menuActive", () => MenuManager.isActive);
-            add("selected", () => EventSystem.current ? (object)EventSystem.current.currentSelectedGameObject : "no eventsystem");
+            add("selected", () => EventSystem.current ? EventSystem.current.currentSelectedGameObject : "no eventsystem");
             add("timeScale", () => Time.timeScale);
             return sb.ToString();
         }

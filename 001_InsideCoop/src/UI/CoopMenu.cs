@@ -362,7 +362,6 @@ namespace InsideCoop.UI
                         // The count is tested before it is incremented, so with eight results the
                         // seventh pass sees 6 and stops, leaving six games listed.
                         if (shown++ >= MaxListed) break;
-                        LobbyEntry entryL = e;
                         // For a compatible game this reads as "1/2", with "  FULL" added when
                         // full; for an incompatible game the version is shown instead, as in "1/2
                         // v" plus its version.
@@ -371,7 +370,7 @@ namespace InsideCoop.UI
                         specs.Add(new Spec {
                             // Indented so the games stand apart from the buttons above.
                             Label = "   " + (e.Friend ? "★ " : "") + e.Name.ToUpperInvariant() + "   " + line,
-                            Submit = () => { if (entryL.CanJoin) Session.JoinSteam(entryL.Id); } });
+                            Submit = () => { if (e.CanJoin) Session.JoinSteam(e.Id); } });
                     }
                     // Only a fully idle search is worth starting again.
                     specs.Add(new Spec {

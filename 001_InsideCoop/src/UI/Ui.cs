@@ -47,7 +47,7 @@ namespace InsideCoop.UI
         {
             var go = new GameObject(name, typeof(RectTransform));
             // worldPositionStays false keeps the local layout instead of the world position.
-            go.transform.SetParent(parent ? parent : (Transform)Canvas.transform, false);
+            go.transform.SetParent(parent ? parent : Canvas.transform, false);
             return (RectTransform)go.transform;
         }
 
