@@ -423,8 +423,6 @@ namespace InsideCoop
 
         // ---------- session roles ----------
 
-        const int Protocol = 5;
-
         /// <summary>
         /// The start of every session: it resets the per-session state and clears peer, so callers
         /// set peer after calling it.
@@ -489,7 +487,7 @@ namespace InsideCoop
                 {
                     for (int i = 0; i < 3; i++) Send(Begin(Proto.MsgBye), false);
                     Send(Begin(Proto.MsgBye), true);
-                    Transport.Poll((a, b, c, d, f) => { }); // press the goodbye out
+                    Transport.Poll((_, _, _, _, _) => { }); // press the goodbye out
                 }
             }
             catch { }
@@ -593,7 +591,7 @@ namespace InsideCoop
             int proto = rd.I32();
             string version = rd.Str();
             string name = rd.Str();
-            string why = proto != Protocol ? "different INSIDE Coop version (host " + Plugin.Version + ", you " + version + ")" : null;
+            string why = proto != Proto.Version ? "different INSIDE Coop version (host " + Plugin.Version + ", you " + version + ")" : null;
             if (why != null)
             {
                 var rej = Begin(Proto.MsgReject);
@@ -652,10 +650,10 @@ namespace InsideCoop
             // mainTick tells the keep-alive thread that Update ran. A gap over 1500 ms means the
             // game stood still, and pongs in the next 3 s are ignored because they answer pings
             // queued during the stall. A gap of 4200 ms, for example, is logged as 4.2 s.
-            int now = Environment.TickCount;
-            int gap = now - prevTick;
-            prevTick = now;
-            mainTick = now;
+            int tick = Environment.TickCount;
+            int gap = tick - prevTick;
+            prevTick = tick;
+            mainTick = tick;
             if (gap > 1500 && Transport != null)
             {
                 rttIgnoreUntil = Time.realtimeSinceStartup + 3f;
@@ -679,18 +677,18 @@ namespace InsideCoop
             catch (Exception e) { Plugin.Log.LogError("[Session] poll: " + e); }
             if (Transport == null) return;
 
-            float now2 = Time.realtimeSinceStartup;
+            float now = Time.realtimeSinceStartup;
             // Until Welcome arrives, the client sends an unreliable Hello every 0.5 s. It gives up
             // after 30 s without any packet, counted from Begin.
-            if (IsClient && !Connected && now2 >= nextHello)
+            if (IsClient && !Connected && now >= nextHello)
             {
-                nextHello = now2 + 0.5f;
+                nextHello = now + 0.5f;
                 var h = Begin(Proto.MsgHello);
-                h.I32(Protocol);
+                h.I32(Proto.Version);
                 h.Str(Plugin.Version);
                 h.Str(LocalName());
                 Send(h, false);
-                if (now2 - lastHeard > HostSilentAfter)
+                if (now - lastHeard > HostSilentAfter)
                 {
                     LastError = "No answer from the host";
                     Stop("timeout");
@@ -700,35 +698,35 @@ namespace InsideCoop
 
             if (Connected)
             {
-                if (now2 >= nextPing)
+                if (now >= nextPing)
                 {
-                    nextPing = now2 + 1f;
+                    nextPing = now + 1f;
                     var p = Begin(Proto.MsgPing);
-                    p.F32(now2);
+                    p.F32(now);
                     // Pings 5, 10, 15 and so on are sent reliably.
                     Send(p, (++pings % 5) == 0); // every fifth ping reliably
                 }
                 // Regular context in the log: what the link looked like
                 // (see LinkReport).
-                if (now2 >= nextLinkLog)
+                if (now >= nextLinkLog)
                 {
-                    nextLinkLog = now2 + 30f;
+                    nextLinkLog = now + 30f;
                     Plugin.Log.LogInfo("[Session] link: " + LinkReport());
                 }
 
-                float quiet = now2 - lastHeard;
+                float quiet = now - lastHeard;
                 // The partner counts as running again when a packet came less than 0.5 s ago, the
                 // stall has lasted over 1.5 s, and no Alive has come for 1.2 s. For example, with
                 // a stall marked at 100, the last Alive at 110 and a packet at 111.3, at 111.5 the
                 // stall is cleared and logged as 12 s.
                 if (partnerStillSince >= 0f
-                    && quiet < 0.5f && now2 - partnerStillSince > 1.5f
-                    && lastAliveAt < now2 - 1.2f)
+                    && quiet < 0.5f && now - partnerStillSince > 1.5f
+                    && lastAliveAt < now - 1.2f)
                 {
                     Plugin.Log.LogInfo("[Session] the partner's game runs again (it stood still "
-                        + (now2 - partnerStillSince).ToString("F0") + " s)");
+                        + (now - partnerStillSince).ToString("F0") + " s)");
                     partnerStillSince = -1f;
-                    rttIgnoreUntil = now2 + 3f; // the first pings are backlog
+                    rttIgnoreUntil = now + 3f; // the first pings are backlog
                 }
 
                 // A loading partner gets longer before it counts as lost.
@@ -749,10 +747,10 @@ namespace InsideCoop
             }
 
             // Every 2 s the host publishes 1 or 2 of 2 players and the world description.
-            if (IsHost && Lobby != null && Lobby.InLobby && now2 >= nextLobbyData)
+            if (IsHost && Lobby != null && Lobby.InLobby && now >= nextLobbyData)
             {
                 // Refresh the lobby's player count and world description.
-                nextLobbyData = now2 + 2f;
+                nextLobbyData = now + 2f;
                 try { Lobby.UpdateHostData(Connected ? 2 : 1, 2, WorldSync.Describe()); }
                 catch { }
             }

@@ -306,19 +306,19 @@ namespace InsideCoop.Coop
         {
             // Only the first report with the matching step and flag bit 2 is used; if none is in
             // the ring, nothing is compared and LastError keeps its value.
-            var ld = ScriptGlobals.huddle;
+            var huddle = ScriptGlobals.huddle;
             for (int i = 0; i < reported.Length; i++)
             {
                 var rep = reported[i];
                 if (rep.seq != huddleApplied || !rep.huddle) continue;
-                var p = ld.pos3;
-                float d2 = Vector2.Distance(new Vector2(p.x, p.y), new Vector2(rep.pos.x, rep.pos.y));
-                LastError = d2;
+                var p = huddle.pos3;
+                float dist = Vector2.Distance(new Vector2(p.x, p.y), new Vector2(rep.pos.x, rep.pos.y));
+                LastError = dist;
                 // The Huddle's threshold is 1.5 units in x and y, much looser than SnapDistance,
                 // and depth is not compared.
-                if (d2 > 1.5f)
+                if (dist > 1.5f)
                 {
-                    ld.Teleport(new Vector3(rep.pos.x, rep.pos.y, rep.z), new Vector3(rep.vel.x, rep.vel.y, 0));
+                    huddle.Teleport(new Vector3(rep.pos.x, rep.pos.y, rep.z), new Vector3(rep.vel.x, rep.vel.y, 0));
                     HuddleSnaps++;
                 }
                 return;

@@ -135,7 +135,7 @@ namespace InsideCoop.Coop
             // of other prefixes on the same method.
             var block = new HarmonyMethod(typeof(EnemySync), nameof(Block)) { priority = Priority.First };
 
-            int n1 = 0;
+            int patched = 0;
             // Walk all types once, not once per owner: the owners share one assembly.
             var done = new HashSet<MethodInfo>();
             var asms = new HashSet<Assembly>();
@@ -155,11 +155,11 @@ namespace InsideCoop.Coop
                         // done stops a method from being patched twice.
                         if (m == null || m.IsAbstract || m.IsStatic || !done.Add(m)) continue;
                         h.Patch(m, block);
-                        n1++;
+                        patched++;
                     }
                 }
             }
-            Plugin.Log.LogInfo("[EnemySync] " + n1 + " enemy AI methods follow the host in the client's game");
+            Plugin.Log.LogInfo("[EnemySync] " + patched + " enemy AI methods follow the host in the client's game");
         }
 
         // Skip the owner's AI off the host while the host is driving it.
@@ -238,7 +238,7 @@ namespace InsideCoop.Coop
                         Transform d = null;
                         object v = f.GetValue(c);
                         GameObject dgo = v as GameObject;
-                        if (dgo) d = dgo.transform; else { Transform dt = v as Transform; if (dt) d = dt; }
+                        if (dgo) d = dgo.transform; else d = v as Transform;
                         // Bodies inside the owner's hierarchy were already covered by the loop
                         // above.
                         if (!d || d.IsChildOf(c.transform)) continue;

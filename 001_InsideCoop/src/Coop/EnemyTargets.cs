@@ -7,7 +7,6 @@
  * spotlight target lists in step with the second boy.
  */
 using HarmonyLib;
-using InsideCoop.Util;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -217,17 +216,17 @@ namespace InsideCoop.Coop
 
                 // Blocked only for an Affect-mode animation on the second boy while connected,
                 // when AllowKill is off and, on the host, no enemy caller is found.
-                bool kill = affectMode != Boy.AffectMode.Affect || !SecondBoy.IsSecond(boy)
+                bool allowed = affectMode != Boy.AffectMode.Affect || !SecondBoy.IsSecond(boy)
                          || !Session.Connected || SecondBoy.AllowKill
                          || (Session.IsHost && EnemyDeaths.EnemyCaller() != null);
 
                 // When allowed and not taken by EnemyDeaths.Caught, BoyAnims.Own also receives the
                 // animation before the original runs.
-                if (kill && !EnemyDeaths.Caught(boy, anim, ragdollFraction, affectMode))
+                if (allowed && !EnemyDeaths.Caught(boy, anim, ragdollFraction, affectMode))
                 {
                     BoyAnims.Own(boy, anim, ragdollFraction, affectMode);
                 }
-                return kill;
+                return allowed;
             }
         }
 

@@ -104,14 +104,14 @@ namespace InsideCoop.Coop
             {
                 // The field is rewritten even when not Active, so after the second boy goes or the
                 // session ends it points at RealBoy again.
-                Boy real = Active ? SecondBoy.Boy : SecondBoy.RealBoy;
-                if (real && f.GetValue(__instance) != real) f.SetValue(__instance, real);
+                Boy target = Active ? SecondBoy.Boy : SecondBoy.RealBoy;
+                if (target && f.GetValue(__instance) != target) f.SetValue(__instance, target);
             }
             if (!Active) return;
             SecondBoy.Enter();
             __state = true;
         }
-        private static System.Exception Finalizer(System.Exception __exception, bool __state)
+        private static Exception Finalizer(Exception __exception, bool __state)
         {
             if (__state) SecondBoy.Exit();
             // Returning the exception unchanged lets it propagate; the Finalizer only pairs Exit

@@ -6,6 +6,7 @@
  * reuses the same move toward the partner's current position.
  */
 using HarmonyLib;
+using InsideCoop.Net;
 using InsideCoop.Util;
 using UnityEngine;
 
@@ -13,28 +14,26 @@ namespace InsideCoop.Coop
 {
     internal static class Regroup
     {
-        private const byte KindRegroup = 13;
-
         public static void Init()
         {
-            Session.On(KindRegroup, OnRegroup);
+            Session.On(Proto.MsgRegroup, OnRegroup);
         }
 
         // Moves the own boy next to the partner's boy.
         public static void GoToPartner()
         {
-            Boy bv = SecondBoy.Boy; if (!Session.Connected || !bv || !bv.isCharacterActive) return;
-            MoveOwnBoy(bv.pos3, bv.plane.posz, "went to the partner");
+            Boy partner = SecondBoy.Boy; if (!Session.Connected || !partner || !partner.isCharacterActive) return;
+            MoveOwnBoy(partner.pos3, partner.plane.posz, "went to the partner");
         }
 
         private static void MoveOwnBoy(Vector3 to, float z, string why)
         {
-            Boy bv = ScriptGlobals.boy;
-            if (!bv || !bv.isCharacterActive || bv.isDead || GameManager.IsLoading()) return;
+            Boy boy = ScriptGlobals.boy;
+            if (!boy || !boy.isCharacterActive || boy.isDead || GameManager.IsLoading()) return;
             // The boy lands 0.6 behind the target along his own facing and 0.1 higher; facing 1 at
             // target x=10 gives x=9.4, and facing 0 counts as 1.
-            Vector3 p = new Vector3(to.x - 0.6f * Mathf.Sign(bv.facing == 0 ? 1 : bv.facing), to.y + 0.1f, z);
-            bv.Teleport(p, Vector3.zero);
+            Vector3 p = new Vector3(to.x - 0.6f * Mathf.Sign(boy.facing == 0 ? 1 : boy.facing), to.y + 0.1f, z);
+            boy.Teleport(p, Vector3.zero);
             Plugin.Log.LogInfo("[Regroup] " + why + ": " + p.ToString("F1"));
         }
 
@@ -43,9 +42,9 @@ namespace InsideCoop.Coop
             if (r.I32() != WorldSync.LoadGeneration) return;
             if (!Plugin.CfgAutoRegroup.Value) return;
             Vector3 p = r.Vec3(); float z = r.F32();
-            Boy bv = ScriptGlobals.boy; if (!bv) return;
+            Boy boy = ScriptGlobals.boy; if (!boy) return;
             // Only x and y count; a difference in depth alone never triggers a move.
-            float dist = Vector2.Distance(new Vector2(bv.pos3.x, bv.pos3.y), new Vector2(p.x, p.y));
+            float dist = Vector2.Distance(new Vector2(boy.pos3.x, boy.pos3.y), new Vector2(p.x, p.y));
             if (dist > Plugin.CfgRegroupDistance.Value)
                 MoveOwnBoy(p, z, "caught up with the host's checkpoint (" + dist.ToString("F0") + " m behind)");
         }
@@ -56,11 +55,11 @@ namespace InsideCoop.Coop
             private static void Postfix()
             {
                 if (!Session.IsHost || !Session.Connected) return;
-                Boy bv = ScriptGlobals.boy; if (!bv) return;
-                ByteWriter w = Session.Begin(KindRegroup);
+                Boy boy = ScriptGlobals.boy; if (!boy) return;
+                ByteWriter w = Session.Begin(Proto.MsgRegroup);
                 w.I32(WorldSync.LoadGeneration);
-                w.Vec3(bv.pos3);
-                w.F32(bv.plane.posz);
+                w.Vec3(boy.pos3);
+                w.F32(boy.plane.posz);
                 Session.Send(w, true);
             }
         }

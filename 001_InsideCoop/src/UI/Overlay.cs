@@ -178,8 +178,6 @@ namespace InsideCoop.UI
                 // One indented row per lobby from the last search result.
                 foreach (var entry in LobbyBrowser.Results)
                 {
-                    // Local copy captured by the Enter closure, so each row joins its own lobby.
-                    var e = entry;
                     // Incompatible lobbies show their version in red; "full" is shown only for
                     // compatible ones. Enter does nothing unless CanJoin is true.
                     rows.Add(new Row
@@ -188,7 +186,7 @@ namespace InsideCoop.UI
                               + entry.Name + "   " + entry.Players + "/" + entry.Max + "   " + entry.State
                               + (entry.Compatible ? "" : "   <color=#f88>v" + entry.Version + "</color>")
                               + (entry.Full && entry.Compatible ? "   full" : ""),
-                        Enter = () => { if (e.CanJoin) Session.JoinSteam(e.Id); }
+                        Enter = () => { if (entry.CanJoin) Session.JoinSteam(entry.Id); }
                     });
                 }
                 // The port must parse and lie in 1..65535; it is written to config before hosting.
@@ -254,7 +252,7 @@ namespace InsideCoop.UI
         {
             var sb = new StringBuilder();
             // The title size follows Ui.Scale, like the body font.
-            sb.Append("<size=" + Mathf.RoundToInt(28f * Ui.Scale) + "><b>INSIDE Coop</b></size>  <color=#888>0.2.3   "
+            sb.Append("<size=" + Mathf.RoundToInt(28f * Ui.Scale) + "><b>INSIDE Coop</b></size>  <color=#888>" + Plugin.Version + "   "
                       + Plugin.CfgOverlayKey.Value + " - close</color>\n");
 
             if (Session.Current == Session.Mode.Off)
